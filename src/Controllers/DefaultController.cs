@@ -1,0 +1,171 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http.Headers;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Auth;
+using Microsoft.WindowsAzure.Storage.Blob;
+using Microsoft.WindowsAzure.Storage.RetryPolicies;
+using System.IO;
+using System.Net.Http;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http.Features;
+
+
+namespace svc.Controllers
+{
+    [Route("api/[controller]")]
+    [ApiController]
+    public class DefaultController : ControllerBase
+    {
+        private IWebHostEnvironment _hostingEnv;
+
+        public DefaultController(IWebHostEnvironment hostEnvironment)
+        {
+            _hostingEnv = hostEnvironment;
+        }
+        private static string newfileName = Guid.NewGuid().ToString();
+
+        [HttpPost]
+        [Route("Save")]
+        public async Task Save(IList<IFormFile> chunkFile, IList<IFormFile> UploadFiles)
+        {
+            long size = 0;
+            try
+            {
+                string blobName = "mytest1.zip";
+
+                List<byte[]> b = new List<byte[]>();
+
+                foreach (var file in chunkFile)
+                {
+                    size += file.Length;
+
+                    MemoryStream ms = new MemoryStream();
+                    file.OpenReadStream().CopyTo(ms);
+                    byte[] Value = ms.ToArray();
+                    b.Add(Value);
+                }
+
+
+                IEnumerable<byte> result = Enumerable.Empty<byte>();
+                foreach (byte[] bytes in b)
+                    result = result.Concat(bytes);
+                byte[] newArray = result.ToArray();
+
+                StorageCredentials storageCredentials = new StorageCredentials("YOUR_STORAGE_ACCOUNT_NAME", "YOUR_STORAGE_ACCOUNT_KEY");
+                CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(storageCredentials, true);
+                CloudBlobClient cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
+                CloudBlobContainer container = cloudBlobClient.GetContainerReference("filo");
+                await container.CreateIfNotExistsAsync();
+                CloudBlockBlob newBlob = container.GetBlockBlobReference(blobName);
+                newBlob.StreamWriteSizeInBytes = 6291456;
+                newBlob.StreamMinimumReadSizeInBytes = 6291456;
+
+                BlobRequestOptions options = new BlobRequestOptions();
+                options.ServerTimeout = TimeSpan.FromMinutes(60 * 3);
+                options.RetryPolicy = new ExponentialRetry(TimeSpan.Zero, 20);
+
+                HashSet<string> blocklist = new HashSet<string>();
+
+                var bloksT = GetFileBlocks(newArray).ToList();
+                foreach (FileBlock block in GetFileBlocks(newArray))
+                {
+                    await newBlob.PutBlockAsync(block.Id, new MemoryStream(block.Content, true), null, null, options);
+                    blocklist.Add(block.Id);
+                }
+
+                await newBlob.PutBlockListAsync(blocklist, null, options);
+                Console.WriteLine("Done");
+            }
+            catch (Exception e)
+            {
+                Response.StatusCode = 204;
+                Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = "File failed to upload";
+                Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = e.Message;
+            }
+
+
+        }
+
+
+        internal class FileBlock
+        {
+            public string Id { get; set; }
+            public byte[] Content { get; set; }
+        }
+
+        private const int MaxBlockSize = 6291456;
+        private static IEnumerable<FileBlock> GetFileBlocks(byte[] fileContent)
+        {
+            var blocks = new HashSet<FileBlock>();
+            if (fileContent.Length == 0)
+                return new HashSet<FileBlock>();
+
+            var fileBlockCount = 0;
+            var offset = 0;
+            var blockSize = MaxBlockSize;
+            while (blockSize == MaxBlockSize && offset < fileContent.Length)
+            {
+                if (offset + blockSize > fileContent.Length)
+                    blockSize = fileContent.Length - offset;
+
+                var content = new byte[blockSize];
+                Array.Copy(
+                    fileContent, offset,
+                    content, 0, blockSize);
+
+                blocks.Add(new FileBlock
+                {
+                    Content = content,
+                    Id = Convert.ToBase64String(BitConverter.GetBytes(fileBlockCount))
+                });
+
+                offset += blockSize;
+                fileBlockCount++;
+            }
+            return blocks;
+        }
+
+
+
+
+
+        [HttpPost]
+        [Route("Remove")]
+        public async Task<IActionResult> Remove(IList<IFormFile> UploadFiles)
+        {
+            StorageCredentials storageCredentials = new StorageCredentials("YOUR_STORAGE_ACCOUNT_NAME", "YOUR_STORAGE_ACCOUNT_KEY");
+            CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(storageCredentials, true);
+            CloudBlobClient cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
+            CloudBlobContainer container = cloudBlobClient.GetContainerReference("filo");
+
+            await container.CreateIfNotExistsAsync();
+
+            try
+            {
+                foreach (var file in UploadFiles)
+                {
+                    var fileName = ContentDispositionHeaderValue.Parse(file.ContentDisposition).FileName.Trim('"');
+                    CloudBlockBlob newBlob = container.GetBlockBlobReference("myGame");
+                    await newBlob.DeleteIfExistsAsync();
+                }
+            }
+            catch (System.Exception e)
+            {
+                Response.Clear();
+                Response.StatusCode = 200;
+                Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = "File removed successfully";
+                Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = e.Message;
+
+            }
+            return Content("Remove Action");
+
+        }
+    }
+
+}
