@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Configuration;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Microsoft.WindowsAzure.Storage.Blob;
@@ -23,10 +24,12 @@ namespace svc.Controllers
     public class DefaultController : ControllerBase
     {
         private IWebHostEnvironment _hostingEnv;
+        private IConfiguration _configuration;
 
-        public DefaultController(IWebHostEnvironment hostEnvironment)
+        public DefaultController(IWebHostEnvironment hostEnvironment, IConfiguration configuration)
         {
             _hostingEnv = hostEnvironment;
+            _configuration = configuration;
         }
         private static string newfileName = Guid.NewGuid().ToString();
 
@@ -57,8 +60,7 @@ namespace svc.Controllers
                     result = result.Concat(bytes);
                 byte[] newArray = result.ToArray();
 
-                StorageCredentials storageCredentials = new StorageCredentials("YOUR_STORAGE_ACCOUNT_NAME", "YOUR_STORAGE_ACCOUNT_KEY");
-                CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(storageCredentials, true);
+                CloudStorageAccount cloudStorageAccount = CloudStorageAccount.Parse(_configuration.GetConnectionString("AzureStorage"));
                 CloudBlobClient cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
                 CloudBlobContainer container = cloudBlobClient.GetContainerReference("filo");
                 await container.CreateIfNotExistsAsync();
@@ -75,11 +77,11 @@ namespace svc.Controllers
                 var bloksT = GetFileBlocks(newArray).ToList();
                 foreach (FileBlock block in GetFileBlocks(newArray))
                 {
-                    await newBlob.PutBlockAsync(block.Id, new MemoryStream(block.Content, true), null, null, options);
+                    await newBlob.PutBlockAsync(block.Id, new MemoryStream(block.Content, true), null, null, options, null);
                     blocklist.Add(block.Id);
                 }
 
-                await newBlob.PutBlockListAsync(blocklist, null, options);
+                await newBlob.PutBlockListAsync(blocklist, null, options, null);
                 Console.WriteLine("Done");
             }
             catch (Exception e)
@@ -139,8 +141,7 @@ namespace svc.Controllers
         [Route("Remove")]
         public async Task<IActionResult> Remove(IList<IFormFile> UploadFiles)
         {
-            StorageCredentials storageCredentials = new StorageCredentials("YOUR_STORAGE_ACCOUNT_NAME", "YOUR_STORAGE_ACCOUNT_KEY");
-            CloudStorageAccount cloudStorageAccount = new CloudStorageAccount(storageCredentials, true);
+            CloudStorageAccount cloudStorageAccount = CloudStorageAccount.Parse(_configuration.GetConnectionString("AzureStorage"));
             CloudBlobClient cloudBlobClient = cloudStorageAccount.CreateCloudBlobClient();
             CloudBlobContainer container = cloudBlobClient.GetContainerReference("filo");
 
