@@ -44,7 +44,7 @@ namespace svc.Controllers
 
                 List<byte[]> b = new List<byte[]>();
 
-                foreach (var file in chunkFile)
+                foreach (var file in chunkFile.Concat(UploadFiles))
                 {
                     size += file.Length;
 
@@ -152,7 +152,7 @@ namespace svc.Controllers
                 foreach (var file in UploadFiles)
                 {
                     var fileName = ContentDispositionHeaderValue.Parse(file.ContentDisposition).FileName.Trim('"');
-                    CloudBlockBlob newBlob = container.GetBlockBlobReference("myGame");
+                    CloudBlockBlob newBlob = container.GetBlockBlobReference("mytest1.zip");
                     await newBlob.DeleteIfExistsAsync();
                 }
             }

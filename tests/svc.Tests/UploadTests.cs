@@ -7,8 +7,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Xunit;
@@ -59,6 +61,41 @@ namespace svc.Tests
                     new Dictionary<string, string> { ["ConnectionStrings:AzureStorage"] = connectionString }))).CreateClient();
 
         [Fact]
+        public async Task StartCopiesTheEj2FilesIntoWwwrootAndServesThem()
+        {
+            // As `dotnet run` in src starts it: Startup copies from and into its working directory.
+            var src = _factory.Services.GetRequiredService<IWebHostEnvironment>().ContentRootPath;
+            foreach (var copied in new[] { "wwwroot/js/ej2", "wwwroot/css/ej2" })
+                if (Directory.Exists(Path.Combine(src, copied)))
+                    Directory.Delete(Path.Combine(src, copied), true);
+            var cwd = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(src);
+            try
+            {
+                using var host = Program.CreateHostBuilder(new string[0]).ConfigureWebHost(web => web.UseTestServer()).Start();
+                var client = host.GetTestClient();
+
+                foreach (var path in new[] { "js/ej2/ej2.min.js", "css/ej2/bootstrap.css", "css/ej2/bootstrap4.css", "css/ej2/material.css", "css/ej2/highcontrast.css", "css/ej2/fabric.css" })
+                    Assert.Equal(HttpStatusCode.OK, (await client.GetAsync(path)).StatusCode);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(cwd);
+            }
+        }
+
+        [Fact]
+        public async Task IndexServesTheUploaderWiredToSaveAndRemove()
+        {
+            var page = await _factory.CreateClient().GetStringAsync("/");
+
+            Assert.Contains("name=\"UploadFiles\"", page);
+            Assert.Contains("new ej.inputs.Uploader", page);
+            Assert.Contains("saveUrl: '/api/Default/Save'", page);
+            Assert.Contains("removeUrl: '/api/Default/Remove'", page);
+        }
+
+        [Fact]
         public async Task SaveStoresTheChunksInOrderAsBlocksOfAtMost6MB()
         {
             var first = Bytes(4000000);
@@ -79,6 +116,36 @@ namespace svc.Tests
 
             Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
             Assert.NotEmpty(response.ReasonPhrase);
+        }
+
+        [Fact]
+        public async Task SaveStoresTheUploadedFile()
+        {
+            var file = Bytes(1000);
+            await _factory.CreateClient().PostAsync("api/Default/Save", Form("UploadFiles", file));
+
+            Assert.Equal(file, await Stored());
+        }
+
+        [Fact]
+        public async Task SaveOfAnEmptyUploadStoresAnEmptyBlob()
+        {
+            var client = _factory.CreateClient();
+            await client.PostAsync("api/Default/Save", Form("UploadFiles", Bytes(1000)));
+            await client.PostAsync("api/Default/Save", Form("UploadFiles", new byte[0]));
+
+            Assert.Empty(await Stored());
+        }
+
+        [Fact]
+        public async Task RemoveDeletesTheSavedBlob()
+        {
+            var client = _factory.CreateClient();
+            await client.PostAsync("api/Default/Save", Form("UploadFiles", Bytes(1000)));
+            var response = await client.PostAsync("api/Default/Remove", Form("UploadFiles", Bytes(1000)));
+
+            Assert.Equal("Remove Action", await response.Content.ReadAsStringAsync());
+            Assert.False(await _blob.ExistsAsync());
         }
     }
 }
