@@ -54,9 +54,9 @@ namespace svc.Tests
             return stream.ToArray();
         }
 
-        private HttpClient Client(string connectionString, string environment) =>
+        private HttpClient ProductionClient(string connectionString) =>
             _factory.WithWebHostBuilder(builder => builder
-                .UseEnvironment(environment)
+                .UseEnvironment("Production")
                 .ConfigureAppConfiguration(config => config.AddInMemoryCollection(
                     new Dictionary<string, string> { ["ConnectionStrings:AzureStorage"] = connectionString }))).CreateClient();
 
@@ -112,7 +112,7 @@ namespace svc.Tests
         [Fact]
         public async Task SaveAnswers204WithTheFailureWhenTheAccountIsWrong()
         {
-            var response = await Client(Placeholders, "Development").PostAsync("api/Default/Save", Form("chunkFile", Bytes(10)));
+            var response = await ProductionClient(Placeholders).PostAsync("api/Default/Save", Form("chunkFile", Bytes(10)));
 
             Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
             Assert.NotEmpty(response.ReasonPhrase);
@@ -146,6 +146,15 @@ namespace svc.Tests
 
             Assert.Equal("Remove Action", await response.Content.ReadAsStringAsync());
             Assert.False(await _blob.ExistsAsync());
+        }
+
+        [Fact]
+        public async Task RemoveWithAWrongAccountShowsTheErrorPageOutsideDevelopment()
+        {
+            var response = await ProductionClient(Placeholders).PostAsync("api/Default/Remove", Form("UploadFiles", Bytes(10)));
+
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.Matches("Request ID:</strong> <code>[^<]+</code>", await response.Content.ReadAsStringAsync());
         }
     }
 }
