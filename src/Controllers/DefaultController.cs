@@ -73,9 +73,12 @@ namespace svc.Controllers
                 options.RetryPolicy = new ExponentialRetry(TimeSpan.Zero, 20);
 
                 HashSet<string> blocklist = new HashSet<string>();
+                int.TryParse(Request.Form["chunk-index"], out int chunkIndex);
+                if (chunkIndex > 0)
+                    blocklist.UnionWith((await newBlob.DownloadBlockListAsync(BlockListingFilter.Committed, null, options, null)).Select(item => item.Name));
 
                 var bloksT = GetFileBlocks(newArray).ToList();
-                foreach (FileBlock block in GetFileBlocks(newArray))
+                foreach (FileBlock block in GetFileBlocks(newArray, blocklist.Count))
                 {
                     await newBlob.PutBlockAsync(block.Id, new MemoryStream(block.Content, true), null, null, options, null);
                     blocklist.Add(block.Id);
@@ -102,13 +105,12 @@ namespace svc.Controllers
         }
 
         private const int MaxBlockSize = 6291456;
-        private static IEnumerable<FileBlock> GetFileBlocks(byte[] fileContent)
+        private static IEnumerable<FileBlock> GetFileBlocks(byte[] fileContent, int fileBlockCount = 0)
         {
             var blocks = new HashSet<FileBlock>();
             if (fileContent.Length == 0)
                 return new HashSet<FileBlock>();
 
-            var fileBlockCount = 0;
             var offset = 0;
             var blockSize = MaxBlockSize;
             while (blockSize == MaxBlockSize && offset < fileContent.Length)
@@ -159,8 +161,8 @@ namespace svc.Controllers
             catch (System.Exception e)
             {
                 Response.Clear();
-                Response.StatusCode = 200;
-                Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = "File removed successfully";
+                Response.StatusCode = 500;
+                Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = "File failed to remove";
                 Response.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = e.Message;
 
             }

@@ -110,6 +110,21 @@ namespace svc.Tests
         }
 
         [Fact]
+        public async Task SaveAddsEachLaterChunkRequestToTheBlob()
+        {
+            var client = _factory.CreateClient();
+            var chunks = new[] { Bytes(7000000), Bytes(2000) };
+            for (var index = 0; index < chunks.Length; index++)
+            {
+                var form = Form("chunkFile", chunks[index]);
+                form.Add(new StringContent(index.ToString()), "chunk-index");
+                await client.PostAsync("api/Default/Save", form);
+            }
+
+            Assert.Equal(chunks[0].Concat(chunks[1]).ToArray(), await Stored());
+        }
+
+        [Fact]
         public async Task SaveAnswers204WithTheFailureWhenTheAccountIsWrong()
         {
             var response = await ProductionClient(Placeholders).PostAsync("api/Default/Save", Form("chunkFile", Bytes(10)));
@@ -146,6 +161,19 @@ namespace svc.Tests
 
             Assert.Equal("Remove Action", await response.Content.ReadAsStringAsync());
             Assert.False(await _blob.ExistsAsync());
+        }
+
+        [Fact]
+        public async Task RemoveAnswersTheFailureWhenTheBlobCannotBeDeleted()
+        {
+            var client = _factory.CreateClient();
+            await client.PostAsync("api/Default/Save", Form("UploadFiles", Bytes(1000)));
+            var lease = await _blob.AcquireLeaseAsync(TimeSpan.FromSeconds(15), null);
+            var response = await client.PostAsync("api/Default/Remove", Form("UploadFiles", Bytes(1000)));
+            await _blob.ReleaseLeaseAsync(AccessCondition.GenerateLeaseCondition(lease));
+
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.True(await _blob.ExistsAsync());
         }
 
         [Fact]
