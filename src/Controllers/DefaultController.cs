@@ -65,8 +65,8 @@ namespace svc.Controllers
                 CloudBlobContainer container = cloudBlobClient.GetContainerReference("filo");
                 await container.CreateIfNotExistsAsync();
                 CloudBlockBlob newBlob = container.GetBlockBlobReference(blobName);
-                newBlob.StreamWriteSizeInBytes = 6291456;
-                newBlob.StreamMinimumReadSizeInBytes = 6291456;
+                newBlob.StreamWriteSizeInBytes = MaxBlockSize;
+                newBlob.StreamMinimumReadSizeInBytes = MaxBlockSize;
 
                 BlobRequestOptions options = new BlobRequestOptions();
                 options.ServerTimeout = TimeSpan.FromMinutes(60 * 3);
