@@ -42,7 +42,7 @@ namespace svc.Controllers
             {
                 string blobName = "mytest1.zip";
 
-                List<byte[]> b = new List<byte[]>();
+                List<byte[]> fileBytes = new List<byte[]>();
 
                 foreach (var file in chunkFile.Concat(UploadFiles))
                 {
@@ -50,13 +50,12 @@ namespace svc.Controllers
 
                     MemoryStream ms = new MemoryStream();
                     file.OpenReadStream().CopyTo(ms);
-                    byte[] Value = ms.ToArray();
-                    b.Add(Value);
+                    fileBytes.Add(ms.ToArray());
                 }
 
 
                 IEnumerable<byte> result = Enumerable.Empty<byte>();
-                foreach (byte[] bytes in b)
+                foreach (byte[] bytes in fileBytes)
                     result = result.Concat(bytes);
                 byte[] newArray = result.ToArray();
 
