@@ -76,7 +76,6 @@ namespace svc.Controllers
                 if (chunkIndex > 0)
                     blocklist.UnionWith((await newBlob.DownloadBlockListAsync(BlockListingFilter.Committed, null, options, null)).Select(item => item.Name));
 
-                var bloksT = GetFileBlocks(newArray).ToList();
                 foreach (FileBlock block in GetFileBlocks(newArray, blocklist.Count))
                 {
                     await newBlob.PutBlockAsync(block.Id, new MemoryStream(block.Content, true), null, null, options, null);
@@ -104,7 +103,7 @@ namespace svc.Controllers
         }
 
         private const int MaxBlockSize = 6291456;
-        private static IEnumerable<FileBlock> GetFileBlocks(byte[] fileContent, int fileBlockCount = 0)
+        private static IEnumerable<FileBlock> GetFileBlocks(byte[] fileContent, int fileBlockCount)
         {
             var blocks = new HashSet<FileBlock>();
             if (fileContent.Length == 0)
